@@ -293,7 +293,7 @@ namespace ALLAVIK
             try
             {
                 // On failure the previously imported key, if any, stays in the RSA object.
-                RSAExtensions.ImportFromPem(myRsaObj, pk);
+                myRsaObj.ImportFromPem(pk);
             }
             catch (Exception)
             {
