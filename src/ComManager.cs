@@ -451,11 +451,19 @@ namespace ALLAVIK
 
             var result = logger.BeginConnect(address, port_number, null, null);
 
-            if (result.AsyncWaitHandle.WaitOne(5000))
+            // A refused connection throws in EndConnect and is reported like a timeout, as
+            // FR_OpenCommunication does.
+            try
             {
-                logger.EndConnect(result);
-                loggers.Add(logger);
-                return ALLAVIK_ERRORS.RET_OK;
+                if (result.AsyncWaitHandle.WaitOne(5000))
+                {
+                    logger.EndConnect(result);
+                    loggers.Add(logger);
+                    return ALLAVIK_ERRORS.RET_OK;
+                }
+            }
+            catch (System.Net.Sockets.SocketException)
+            {
             }
 
             logger = null;
