@@ -380,10 +380,12 @@ namespace ALLAVIK
             }
             catch (System.IO.DirectoryNotFoundException)
             {
+                Error = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_INVALID_DEST_PATH);
                 return ALLAVIK_ERRORS.RET_ERR_INVALID_DEST_PATH;
             }
             catch (System.Exception)
             {
+                Error = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_FILE_OPEN);
                 return ALLAVIK_ERRORS.RET_ERR_FILE_OPEN;
             }
 
@@ -559,10 +561,12 @@ namespace ALLAVIK
             }
             catch (System.IO.DirectoryNotFoundException)
             {
+                Error = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_INVALID_DEST_PATH);
                 return ALLAVIK_ERRORS.RET_ERR_INVALID_DEST_PATH;
             }
             catch (System.Exception)
             {
+                Error = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_FILE_OPEN);
                 return ALLAVIK_ERRORS.RET_ERR_FILE_OPEN;
             }
 

@@ -36,12 +36,15 @@ namespace ProgrammerStandIn
         private readonly List<TcpClient> loggerClients = new List<TcpClient>();
         private readonly List<IDisposable> open = new List<IDisposable>();
         private readonly RSA key = RSA.Create(3072);
+        private readonly string publicKeyPem;
         private volatile bool stopped;
 
         private Programmer(StandInOptions options)
         {
             this.options = options;
             Directory.CreateDirectory(options.Folder);
+            // The key pair is made here, at start, not at the first GETPUBKEY.
+            publicKeyPem = key.ExportSubjectPublicKeyInfoPem();
         }
 
         /// <summary>
@@ -193,7 +196,7 @@ namespace ProgrammerStandIn
                 }
                 else if (ch == 55 && name == "GETPUBKEY")
                 {
-                    Answer(io, ch, key.ExportSubjectPublicKeyInfoPem());
+                    Answer(io, ch, publicKeyPem);
                     Close(io, ch, null, command);
                 }
                 else if (ch == 55 && name == "SGETSN")
