@@ -24,18 +24,23 @@ namespace ALLAVIK
         List<IHandle> handles;
         List<FR_Logger> loggers;
         /// <summary>
+        /// Live log streams, started by FR_StartLogStream and taken out by FR_StopLogStream.
+        /// </summary>
+        List<LogStreamSession> logStreams;
+        /// <summary>
         /// Holds the text of the most recent failure only. Each failure overwrites it, and reading
         /// it clears it.
         /// </summary>
         string last_error_message;
 
         /// <summary>
-        /// Starts with no open handles, no loggers and no pending error text.
+        /// Starts with no open handles, no loggers, no log streams and no pending error text.
         /// </summary>
         public ComManager()
         {
             handles = new List<IHandle>();
             loggers = new List<FR_Logger>();
+            logStreams = new List<LogStreamSession>();
             last_error_message = string.Empty;
         }
 
@@ -543,6 +548,274 @@ namespace ALLAVIK
             {
                 last_error_message = my_Handle.Error;
                 return ALLAVIK_ERRORS.RET_ERR_GET_PUBLIC_KEY;
+            }
+
+            return ALLAVIK_ERRORS.RET_OK;
+        }
+
+        /// <summary>
+        /// FR_DYNMEM_BEGIN_ENCRYPTION()
+        /// </summary>
+        /// <param name="handle">Previously acquired communication handle</param>
+        /// <param name="header">Encrypted header of the new dynamic memory session</param>
+        /// <returns>An integer: RET_OK if success. Error code otherwise.</returns>
+        public ALLAVIK_ERRORS FR_DynMemBeginEncryption(object handle, out byte[] header)
+        {
+            IHandle my_Handle = (IHandle)handle;
+
+            header = null;
+
+            if (my_Handle == null || !handles.Contains(my_Handle))
+            {
+                last_error_message = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_INVALID_HANDLE);
+                return ALLAVIK_ERRORS.RET_ERR_INVALID_HANDLE;
+            }
+
+            if (my_Handle.DynMemBeginEncryption(out header) != ALLAVIK_ERRORS.RET_OK)
+            {
+                last_error_message = my_Handle.Error;
+                return ALLAVIK_ERRORS.RET_ERR_DYNMEM_BEGIN_ENCRYPTION;
+            }
+
+            return ALLAVIK_ERRORS.RET_OK;
+        }
+
+        /// <summary>
+        /// FR_DYNMEM_ENCRYPT_DATA()
+        /// </summary>
+        /// <param name="handle">Previously acquired communication handle</param>
+        /// <param name="input">Cleartext chunk, encrypted in the order the device receives it</param>
+        /// <param name="output">Encrypted chunk</param>
+        /// <returns>An integer: RET_OK if success. Error code otherwise.</returns>
+        public ALLAVIK_ERRORS FR_DynMemEncryptData(object handle, byte[] input, out byte[] output)
+        {
+            IHandle my_Handle = (IHandle)handle;
+
+            output = null;
+
+            if (my_Handle == null || !handles.Contains(my_Handle))
+            {
+                last_error_message = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_INVALID_HANDLE);
+                return ALLAVIK_ERRORS.RET_ERR_INVALID_HANDLE;
+            }
+
+            if (my_Handle.DynMemEncryptData(input, out output) != ALLAVIK_ERRORS.RET_OK)
+            {
+                last_error_message = my_Handle.Error;
+                return ALLAVIK_ERRORS.RET_ERR_DYNMEM_ENCRYPT_DATA;
+            }
+
+            return ALLAVIK_ERRORS.RET_OK;
+        }
+
+        /// <summary>
+        /// FR_DYNMEM_RESET_ENCRYPTION()
+        /// </summary>
+        /// <param name="handle">Previously acquired communication handle</param>
+        /// <returns>An integer: RET_OK if success. Error code otherwise.</returns>
+        public ALLAVIK_ERRORS FR_DynMemResetEncryption(object handle)
+        {
+            IHandle my_Handle = (IHandle)handle;
+
+            if (my_Handle == null || !handles.Contains(my_Handle))
+            {
+                last_error_message = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_INVALID_HANDLE);
+                return ALLAVIK_ERRORS.RET_ERR_INVALID_HANDLE;
+            }
+
+            if (my_Handle.DynMemResetEncryption() != ALLAVIK_ERRORS.RET_OK)
+            {
+                last_error_message = my_Handle.Error;
+                return ALLAVIK_ERRORS.RET_ERR_DYNMEM_RESET_ENCRYPTION;
+            }
+
+            return ALLAVIK_ERRORS.RET_OK;
+        }
+
+        /// <summary>
+        /// FR_SEND_COMMAND_TO_AMPLUS()
+        /// </summary>
+        /// <param name="handle">Previously acquired communication handle</param>
+        /// <param name="amplus_port">Gateway port 1..8 of the device to reach</param>
+        /// <param name="command">Command to be sent; its answer is read with FR_GetAnswer</param>
+        /// <returns>An integer: RET_OK if success. Error code otherwise.</returns>
+        public ALLAVIK_ERRORS FR_SendCommandToAMPlus(object handle, int amplus_port, string command)
+        {
+            IHandle my_Handle = (IHandle)handle;
+
+            if (my_Handle == null || !handles.Contains(my_Handle))
+            {
+                last_error_message = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_INVALID_HANDLE);
+                return ALLAVIK_ERRORS.RET_ERR_INVALID_HANDLE;
+            }
+
+            if (my_Handle.SendCommandToAMPlus(amplus_port, command) != ALLAVIK_ERRORS.RET_OK)
+            {
+                last_error_message = my_Handle.Error;
+                return ALLAVIK_ERRORS.RET_ERR_SEND_COMMAND;
+            }
+
+            return ALLAVIK_ERRORS.RET_OK;
+        }
+
+        /// <summary>
+        /// FR_SEND_FILE_TO_AMPLUS()
+        /// </summary>
+        /// <param name="handle">Previously acquired communication handle</param>
+        /// <param name="src_filename">Name and full path of the file to be transferred</param>
+        /// <param name="file_type">File type or destination directory on the device</param>
+        /// <param name="amplus_port">Gateway port 1..8 of the device to reach</param>
+        /// <returns>An integer: RET_OK if success. Error code otherwise.</returns>
+        public ALLAVIK_ERRORS FR_SendFileToAMPlus(object handle, string src_filename, string file_type, int amplus_port, TransferProgressHandler progress)
+        {
+            IHandle my_Handle = (IHandle)handle;
+
+            if (my_Handle == null || !handles.Contains(my_Handle))
+            {
+                last_error_message = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_INVALID_HANDLE);
+                return ALLAVIK_ERRORS.RET_ERR_INVALID_HANDLE;
+            }
+
+            if (my_Handle.SendFileToAMPlus(src_filename, file_type, amplus_port, progress) != ALLAVIK_ERRORS.RET_OK)
+            {
+                last_error_message = my_Handle.Error;
+                return ALLAVIK_ERRORS.RET_ERR_SEND_FILE;
+            }
+
+            return ALLAVIK_ERRORS.RET_OK;
+        }
+
+        /// <summary>
+        /// FR_GET_FILE_FROM_AMPLUS()
+        /// </summary>
+        /// <param name="handle">Previously acquired communication handle</param>
+        /// <param name="src_filename">Name of the file to be retrieved from the device</param>
+        /// <param name="dst_path">Destination path in the host application, without file name</param>
+        /// <param name="file_type">File type</param>
+        /// <param name="amplus_port">Gateway port 1..8 of the device to reach</param>
+        /// <returns>An integer: RET_OK if success. Error code otherwise.</returns>
+        public ALLAVIK_ERRORS FR_GetFileFromAMPlus(object handle, string src_filename, string dst_path, string file_type, int amplus_port, TransferProgressHandler progress)
+        {
+            IHandle my_Handle = (IHandle)handle;
+
+            if (my_Handle == null || !handles.Contains(my_Handle))
+            {
+                last_error_message = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_INVALID_HANDLE);
+                return ALLAVIK_ERRORS.RET_ERR_INVALID_HANDLE;
+            }
+
+            if (my_Handle.GetFileFromAMPlus(src_filename, dst_path, file_type, amplus_port, progress) != ALLAVIK_ERRORS.RET_OK)
+            {
+                last_error_message = my_Handle.Error;
+                return ALLAVIK_ERRORS.RET_ERR_GET_FILE;
+            }
+
+            return ALLAVIK_ERRORS.RET_OK;
+        }
+
+        /// <summary>
+        /// FR_FETCH_LOG()
+        /// </summary>
+        /// <param name="handle">Previously acquired communication handle</param>
+        /// <param name="options">Where the session folder goes, and how the log is filtered and split</param>
+        /// <param name="result">Files written, and their line counts</param>
+        /// <returns>An integer: RET_OK if success. Error code otherwise.</returns>
+        public ALLAVIK_ERRORS FR_FetchLog(object handle, LogFetchOptions options, out LogFetchResult result)
+        {
+            IHandle my_Handle = (IHandle)handle;
+
+            result = null;
+
+            if (my_Handle == null || !handles.Contains(my_Handle))
+            {
+                last_error_message = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_INVALID_HANDLE);
+                return ALLAVIK_ERRORS.RET_ERR_INVALID_HANDLE;
+            }
+
+            ALLAVIK_ERRORS ret = LogFetcher.Fetch(my_Handle, my_Handle.GetRemoteEndpoint(), options, out result);
+            if (ret != ALLAVIK_ERRORS.RET_OK)
+            {
+                last_error_message = FR_ErrorTable.SetError(ret);
+                return ret;
+            }
+
+            return ALLAVIK_ERRORS.RET_OK;
+        }
+
+        /// <summary>
+        /// FR_START_LOG_STREAM()
+        /// </summary>
+        /// <param name="handle">Previously acquired LAN communication handle</param>
+        /// <param name="options">Filter and buffer bound of the stream</param>
+        /// <param name="log_handle">Handle of the started stream, for FR_StopLogStream</param>
+        /// <returns>An integer: RET_OK if success. Error code otherwise.</returns>
+        public ALLAVIK_ERRORS FR_StartLogStream(object handle, LogStreamOptions options, out object log_handle)
+        {
+            IHandle my_Handle = (IHandle)handle;
+
+            log_handle = null;
+
+            if (my_Handle == null || !handles.Contains(my_Handle))
+            {
+                last_error_message = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_INVALID_HANDLE);
+                return ALLAVIK_ERRORS.RET_ERR_INVALID_HANDLE;
+            }
+
+            if (!LogStreamSession.ValidateOptions(options))
+            {
+                last_error_message = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_LOG_INVALID_OPTIONS);
+                return ALLAVIK_ERRORS.RET_ERR_LOG_INVALID_OPTIONS;
+            }
+
+            // The logger port is on the programmer's address, so a link without one (USB) cannot
+            // stream.
+            string remote_ip = my_Handle.GetRemoteEndpoint();
+            if (remote_ip == null)
+            {
+                last_error_message = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_LOG_CONNECT_FAILED);
+                return ALLAVIK_ERRORS.RET_ERR_LOG_CONNECT_FAILED;
+            }
+
+            LogStreamSession session = new LogStreamSession(remote_ip, my_Handle, options);
+            ALLAVIK_ERRORS ret = session.Start();
+            if (ret != ALLAVIK_ERRORS.RET_OK)
+            {
+                last_error_message = FR_ErrorTable.SetError(ret);
+                return ret;
+            }
+
+            logStreams.Add(session);
+            log_handle = session;
+
+            return ALLAVIK_ERRORS.RET_OK;
+        }
+
+        /// <summary>
+        /// FR_STOP_LOG_STREAM()
+        /// </summary>
+        /// <param name="log_handle">Handle returned by FR_StartLogStream</param>
+        /// <param name="result">The lines collected, and the counts of those dropped</param>
+        /// <returns>An integer: RET_OK if success. Error code otherwise.</returns>
+        public ALLAVIK_ERRORS FR_StopLogStream(object log_handle, out LogStreamResult result)
+        {
+            LogStreamSession session = (LogStreamSession)log_handle;
+
+            result = null;
+
+            // Streams not started on this instance are refused, as is stopping the same stream
+            // twice.
+            if (session == null || !logStreams.Contains(session))
+            {
+                last_error_message = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_LOG_NOT_ACTIVE);
+                return ALLAVIK_ERRORS.RET_ERR_LOG_NOT_ACTIVE;
+            }
+
+            ALLAVIK_ERRORS ret = session.Stop(out result);
+            logStreams.Remove(session);
+            if (ret != ALLAVIK_ERRORS.RET_OK)
+            {
+                last_error_message = FR_ErrorTable.SetError(ret);
+                return ret;
             }
 
             return ALLAVIK_ERRORS.RET_OK;

@@ -25,5 +25,14 @@ namespace ALLAVIK
         ALLAVIK_ERRORS FR_EncryptData(object handle, byte[] input, out byte[] output, out byte[] header);
         ALLAVIK_ERRORS FR_GetPublicKey(object handle);
         string FR_HexToAsciiStream(byte[] input);
+        ALLAVIK_ERRORS FR_DynMemBeginEncryption(object handle, out byte[] header);
+        ALLAVIK_ERRORS FR_DynMemEncryptData(object handle, byte[] input, out byte[] output);
+        ALLAVIK_ERRORS FR_DynMemResetEncryption(object handle);
+        ALLAVIK_ERRORS FR_SendCommandToAMPlus(object handle, int amplus_port, string command);
+        ALLAVIK_ERRORS FR_SendFileToAMPlus(object handle, string src_filename, string file_type, int amplus_port, TransferProgressHandler progress);
+        ALLAVIK_ERRORS FR_GetFileFromAMPlus(object handle, string src_filename, string dst_path, string file_type, int amplus_port, TransferProgressHandler progress);
+        ALLAVIK_ERRORS FR_FetchLog(object handle, LogFetchOptions options, out LogFetchResult result);
+        ALLAVIK_ERRORS FR_StartLogStream(object handle, LogStreamOptions options, out object log_handle);
+        ALLAVIK_ERRORS FR_StopLogStream(object log_handle, out LogStreamResult result);
     }
 }

@@ -111,6 +111,29 @@ namespace ALLAVIK.Tests
             Assert.Equal(384, header.Length);
             manager.FR_CloseCommunication(handle);
         }
+
+        [Fact]
+        public void Gateway_FilesReachTheirPort_AndNoLogStream()
+        {
+            object handle = standIn.Open(manager);
+            string local = Directory.CreateTempSubdirectory("usb").FullName;
+            byte[] data = new byte[3000];
+            new Random(7).NextBytes(data);
+            File.WriteAllBytes(Path.Combine(local, "gw.bin"), data);
+
+            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_SendCommandToAMPlus(handle, 2, "PING"));
+            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_GetAnswer(handle, out string answer, 3000));
+            Assert.Equal("57|PING\n57|>\n", answer);
+            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_SendFileToAMPlus(handle, Path.Combine(local, "gw.bin"), "BIN", 1, null));
+            File.Delete(Path.Combine(local, "gw.bin"));
+            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_GetFileFromAMPlus(handle, "gw.bin", local, "BIN", 1, null));
+            Assert.Equal(data, File.ReadAllBytes(Path.Combine(local, "gw.bin")));
+            Assert.Equal(ALLAVIK_ERRORS.RET_ERR_GET_FILE, manager.FR_GetFileFromAMPlus(handle, "gw.bin", local, "BIN", 3, null));
+
+            Assert.Equal(ALLAVIK_ERRORS.RET_ERR_LOG_CONNECT_FAILED, manager.FR_StartLogStream(handle, new LogStreamOptions(), out object stream));
+            Assert.StartsWith("Unable to connect", manager.FR_GetLastErrorMessage());
+            manager.FR_CloseCommunication(handle);
+        }
     }
 
     /// <summary>
