@@ -264,12 +264,13 @@ namespace ProgrammerStandIn
 
         /// <summary>
         /// The closing line of one channel's answer, "CC|>" or "CC|reason!", which is also a log
-        /// line: level 2 for success, 4 for failure.
+        /// line: level 2 for success, 4 for failure. The log line goes out first, so a host that
+        /// has its answer finds the line in the log.
         /// </summary>
         private void Close(Stream io, int channel, string failure, string command)
         {
-            Write(io, channel.ToString("00") + "|" + (failure == null ? ">" : failure + "!") + "\n");
             Log(channel + "|" + (failure == null ? 2 : 4) + "|" + DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss.fff") + "|" + command);
+            Write(io, channel.ToString("00") + "|" + (failure == null ? ">" : failure + "!") + "\n");
         }
 
         private void Log(string line)

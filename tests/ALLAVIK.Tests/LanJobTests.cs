@@ -9,17 +9,11 @@ namespace ALLAVIK.Tests
     }
 
     /// <summary>
-    /// The LAN jobs through ComManager against the stand-in, and the rules they rest on.
+    /// The jobs on a LAN handle, and what only LAN refuses.
     /// </summary>
-    public class LanJobTests : IClassFixture<LanStandIn>
+    public class LanJobTests : TransportJobTests<LanStandIn>
     {
-        private readonly LanStandIn standIn;
-        private readonly ComManager manager = new ComManager();
-
-        public LanJobTests(LanStandIn standIn)
-        {
-            this.standIn = standIn;
-        }
+        public LanJobTests(LanStandIn standIn) : base(standIn) { }
 
         [Fact]
         public void OpenAndClose()
@@ -33,130 +27,16 @@ namespace ALLAVIK.Tests
         }
 
         [Fact]
-        public void HandleOfAnotherManager_IsRefused()
+        public void HandleOfAnotherManager_AndAnEmptyCommand_AreRefused()
         {
             object handle = standIn.Open(new ComManager());
 
             Assert.Equal(ALLAVIK_ERRORS.RET_ERR_INVALID_HANDLE, manager.FR_SendCommand(handle, "#GETENGSTATUS"));
             Assert.Equal("Handle is null or does not exist", manager.FR_GetLastErrorMessage());
-        }
 
-        [Theory]
-        [InlineData("#HELLO", StandIn.Workers)]
-        [InlineData("#SGETERR", StandIn.Workers + 1)]
-        [InlineData("#3*HELLO x", 1)]
-        [InlineData("#5|HELLO", 2)]
-        public void SendCommand_GetAnswer_WaitsForEachAddressedChannel(string command, int answers)
-        {
-            object handle = standIn.Open(manager);
-
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_SendCommand(handle, command));
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_GetAnswer(handle, out string answer, 3000));
-            Assert.Equal(answers, StandIn.Answers(answer));
-            Assert.Contains("|" + command.Split('*', '|', '#').Last() + "\n", answer);
-            manager.FR_CloseCommunication(handle);
-        }
-
-        [Fact]
-        public void SendCommand_RefusesAnEmptyCommand()
-        {
-            object handle = standIn.Open(manager);
-
+            handle = standIn.Open(manager);
             Assert.Equal(ALLAVIK_ERRORS.RET_ERR_INVALID_COMMAND, manager.FR_SendCommand(handle, ""));
             Assert.Equal("Command is null or empty string.", manager.FR_GetLastErrorMessage());
-            manager.FR_CloseCommunication(handle);
-        }
-
-        [Fact]
-        public void SendCommandEx_AddressesTheListedChannels()
-        {
-            object handle = standIn.Open(manager);
-
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_SendCommand_Ex(handle, new[] { 3 }, "PING"));
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_GetAnswer(handle, out string answer, 3000));
-            Assert.Equal("03|PING\n03|>\n", answer);
-
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_SendCommand_Ex(handle, new[] { 1, 2, 3, 4 }, "PING"));
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_GetAnswer(handle, out answer, 3000));
-            Assert.Equal(StandIn.Workers, StandIn.Answers(answer));
-
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_SendCommand_Ex(handle, new[] { 1, 3 }, "PING"));
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_GetAnswer(handle, out answer, 3000));
-            Assert.Equal("01|PING\n01|>\n03|PING\n03|>\n", answer);
-
-            Assert.Equal(ALLAVIK_ERRORS.RET_ERR_INVALID_COMMAND, manager.FR_SendCommand_Ex(handle, new int[0], "PING"));
-            manager.FR_CloseCommunication(handle);
-        }
-
-        [Fact]
-        public void SendFile_ThenGetFile_GivesTheSameBytes()
-        {
-            object handle = standIn.Open(manager);
-            string local = Directory.CreateTempSubdirectory("lan").FullName;
-            byte[] data = new byte[5000];
-            new Random(3).NextBytes(data);
-            File.WriteAllBytes(Path.Combine(local, "data.bin"), data);
-            List<int> sent = new List<int>();
-            List<int> got = new List<int>();
-
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_SendFile(handle, Path.Combine(local, "data.bin"), "/ROM/", sent.Add));
-            File.Delete(Path.Combine(local, "data.bin"));
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_GetFile(handle, "data.bin", local, "BIN", got.Add));
-
-            Assert.Equal(data, File.ReadAllBytes(Path.Combine(local, "data.bin")));
-            Assert.Equal(100, sent.Last());
-            Assert.Equal(100, got.Last());
-            manager.FR_CloseCommunication(handle);
-        }
-
-        [Fact]
-        public void Transfers_RefuseMissingFiles()
-        {
-            object handle = standIn.Open(manager);
-            string local = Directory.CreateTempSubdirectory("lan").FullName;
-
-            Assert.Equal(ALLAVIK_ERRORS.RET_ERR_SEND_FILE, manager.FR_SendFile(handle, Path.Combine(local, "none.bin"), "/ROM/", null));
-            Assert.StartsWith("Unable to open file", manager.FR_GetLastErrorMessage());
-            Assert.Equal(ALLAVIK_ERRORS.RET_ERR_GET_FILE, manager.FR_GetFile(handle, "none.bin", local, "BIN", null));
-            Assert.Equal("An error occurred during the file reception.", manager.FR_GetLastErrorMessage());
-            Assert.Equal(ALLAVIK_ERRORS.RET_ERR_GET_FILE, manager.FR_GetFile(handle, "none.bin", Path.Combine(local, "no folder"), "BIN", null));
-            Assert.Equal("Invalid destination path.", manager.FR_GetLastErrorMessage());
-
-            // The link still serves the next command.
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_SendCommand(handle, "#2*PING"));
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_GetAnswer(handle, out string answer, 3000));
-            Assert.Equal("02|PING\n02|>\n", answer);
-            manager.FR_CloseCommunication(handle);
-        }
-
-        [Fact]
-        public void RunProject_CallsBackPerChannel()
-        {
-            object handle = standIn.Open(manager);
-            File.WriteAllText(Path.Combine(standIn.Folder, "demo.prj"), "project");
-            List<string> calls = new List<string>();
-
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_RunProject(handle, "demo", new[] { 1, 2, 3, 4 }, 5000, (ch, ok) => calls.Add(ch + ":" + ok)));
-            Assert.Equal(new[] { "1:True", "2:True", "3:True", "4:True" }, calls);
-
-            calls.Clear();
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_RunProject(handle, "missing", new[] { 2, 4 }, 5000, (ch, ok) => calls.Add(ch + ":" + ok)));
-            Assert.Equal(new[] { "2:False", "4:False" }, calls);
-            manager.FR_CloseCommunication(handle);
-        }
-
-        [Fact]
-        public void GetPublicKey_ThenEncryptData()
-        {
-            object handle = standIn.Open(manager);
-
-            Assert.Equal(ALLAVIK_ERRORS.RET_ERR_ENCRYPT_DATA, manager.FR_EncryptData(handle, new byte[20], out _, out _));
-            Assert.StartsWith("Public key missing", manager.FR_GetLastErrorMessage());
-
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_GetPublicKey(handle));
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_EncryptData(handle, new byte[20], out byte[] output, out byte[] header));
-            Assert.Equal(32, output.Length);
-            Assert.Equal(384, header.Length);
             manager.FR_CloseCommunication(handle);
         }
     }

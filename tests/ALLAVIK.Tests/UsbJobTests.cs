@@ -10,18 +10,11 @@ namespace ALLAVIK.Tests
     }
 
     /// <summary>
-    /// The USB jobs through ComManager against the stand-in on a pty pair, and the YModem rules
-    /// they rest on.
+    /// The jobs on a USB handle, over a pty pair, and what only USB refuses.
     /// </summary>
-    public class UsbJobTests : IClassFixture<UsbStandIn>
+    public class UsbJobTests : TransportJobTests<UsbStandIn>
     {
-        private readonly UsbStandIn standIn;
-        private readonly ComManager manager = new ComManager();
-
-        public UsbJobTests(UsbStandIn standIn)
-        {
-            this.standIn = standIn;
-        }
+        public UsbJobTests(UsbStandIn standIn) : base(standIn) { }
 
         [Fact]
         public void OpenAndClose()
@@ -36,101 +29,12 @@ namespace ALLAVIK.Tests
         }
 
         [Fact]
-        public void SendCommand_AndSendCommandEx_GetTheirAnswers()
+        public void LogStream_IsRefusedWithoutANetworkAddress()
         {
             object handle = standIn.Open(manager);
-
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_SendCommand(handle, "#SGETERR"));
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_GetAnswer(handle, out string answer, 3000));
-            Assert.Equal(StandIn.Workers + 1, StandIn.Answers(answer));
-
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_SendCommand_Ex(handle, new[] { 1, 3 }, "PING"));
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_GetAnswer(handle, out answer, 3000));
-            Assert.Equal("01|PING\n01|>\n03|PING\n03|>\n", answer);
-            manager.FR_CloseCommunication(handle);
-        }
-
-        [Fact]
-        public void SendFile_ThenGetFile_GivesTheSameBytes()
-        {
-            object handle = standIn.Open(manager);
-            string local = Directory.CreateTempSubdirectory("usb").FullName;
-            byte[] data = new byte[5000];
-            new Random(4).NextBytes(data);
-            File.WriteAllBytes(Path.Combine(local, "data.bin"), data);
-            List<int> sent = new List<int>();
-            List<int> got = new List<int>();
-
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_SendFile(handle, Path.Combine(local, "data.bin"), "/ROM/", sent.Add));
-            File.Delete(Path.Combine(local, "data.bin"));
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_GetFile(handle, "data.bin", local, "BIN", got.Add));
-
-            Assert.Equal(data, File.ReadAllBytes(Path.Combine(local, "data.bin")));
-            Assert.Equal(100, sent.Last());
-            Assert.Equal(100, got.Last());
-            manager.FR_CloseCommunication(handle);
-        }
-
-        [Fact]
-        public void GetFile_RefusedByTheProgrammerOrForAMissingFolder_LeavesTheLinkUsable()
-        {
-            object handle = standIn.Open(manager);
-            string local = Directory.CreateTempSubdirectory("usb").FullName;
-
-            Assert.Equal(ALLAVIK_ERRORS.RET_ERR_GET_FILE, manager.FR_GetFile(handle, "data.bin", Path.Combine(local, "no folder"), "BIN", null));
-            Assert.Equal("Invalid destination path.", manager.FR_GetLastErrorMessage());
-            Assert.Equal(ALLAVIK_ERRORS.RET_ERR_GET_FILE, manager.FR_GetFile(handle, "none.bin", local, "BIN", null));
-            Assert.Equal("An error occurred during the file reception.", manager.FR_GetLastErrorMessage());
-
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_SendCommand(handle, "#2*PING"));
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_GetAnswer(handle, out string answer, 3000));
-            Assert.Equal("02|PING\n02|>\n", answer);
-            manager.FR_CloseCommunication(handle);
-        }
-
-        [Fact]
-        public void RunProject_CallsBackPerChannel()
-        {
-            object handle = standIn.Open(manager);
-            File.WriteAllText(Path.Combine(standIn.Folder, "demo.prj"), "project");
-            List<string> calls = new List<string>();
-
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_RunProject(handle, "demo", new[] { 1, 2, 3, 4 }, 5000, (ch, ok) => calls.Add(ch + ":" + ok)));
-            Assert.Equal(new[] { "1:True", "2:True", "3:True", "4:True" }, calls);
-            manager.FR_CloseCommunication(handle);
-        }
-
-        [Fact]
-        public void GetPublicKey_ThenEncryptData()
-        {
-            object handle = standIn.Open(manager);
-
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_GetPublicKey(handle));
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_EncryptData(handle, new byte[40], out byte[] output, out byte[] header));
-            Assert.Equal(48, output.Length);
-            Assert.Equal(384, header.Length);
-            manager.FR_CloseCommunication(handle);
-        }
-
-        [Fact]
-        public void Gateway_FilesReachTheirPort_AndNoLogStream()
-        {
-            object handle = standIn.Open(manager);
-            string local = Directory.CreateTempSubdirectory("usb").FullName;
-            byte[] data = new byte[3000];
-            new Random(7).NextBytes(data);
-            File.WriteAllBytes(Path.Combine(local, "gw.bin"), data);
-
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_SendCommandToAMPlus(handle, 2, "PING"));
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_GetAnswer(handle, out string answer, 3000));
-            Assert.Equal("57|PING\n57|>\n", answer);
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_SendFileToAMPlus(handle, Path.Combine(local, "gw.bin"), "BIN", 1, null));
-            File.Delete(Path.Combine(local, "gw.bin"));
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_GetFileFromAMPlus(handle, "gw.bin", local, "BIN", 1, null));
-            Assert.Equal(data, File.ReadAllBytes(Path.Combine(local, "gw.bin")));
-            Assert.Equal(ALLAVIK_ERRORS.RET_ERR_GET_FILE, manager.FR_GetFileFromAMPlus(handle, "gw.bin", local, "BIN", 3, null));
 
             Assert.Equal(ALLAVIK_ERRORS.RET_ERR_LOG_CONNECT_FAILED, manager.FR_StartLogStream(handle, new LogStreamOptions(), out object stream));
+            Assert.Null(stream);
             Assert.StartsWith("Unable to connect", manager.FR_GetLastErrorMessage());
             manager.FR_CloseCommunication(handle);
         }

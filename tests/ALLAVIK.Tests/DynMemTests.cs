@@ -3,20 +3,20 @@ using Xunit;
 
 namespace ALLAVIK.Tests
 {
-    public sealed class EntryStandIn : StandIn
+    public sealed class DynMemStandIn : StandIn
     {
-        public EntryStandIn() : base("127.0.0.4") { }
+        public DynMemStandIn() : base("127.0.0.4") { }
     }
 
     /// <summary>
-    /// The dynamic-memory encryption and gateway entries of ComManager, on LAN.
+    /// The dynamic-memory encryption entries of ComManager.
     /// </summary>
-    public class HandleEntryTests : IClassFixture<EntryStandIn>
+    public class DynMemTests : IClassFixture<DynMemStandIn>
     {
-        private readonly EntryStandIn standIn;
+        private readonly DynMemStandIn standIn;
         private readonly ComManager manager = new ComManager();
 
-        public HandleEntryTests(EntryStandIn standIn)
+        public DynMemTests(DynMemStandIn standIn)
         {
             this.standIn = standIn;
         }
@@ -56,32 +56,6 @@ namespace ALLAVIK.Tests
             Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_GetAnswer(handle, out _, 3000));
 
             Assert.Equal(ALLAVIK_ERRORS.RET_ERR_DYNMEM_ENCRYPT_DATA, manager.FR_DynMemEncryptData(handle, new byte[16], out _));
-            manager.FR_CloseCommunication(handle);
-        }
-
-        [Fact]
-        public void Gateway_CommandsAndFilesReachTheirPort()
-        {
-            object handle = standIn.Open(manager);
-            string local = Directory.CreateTempSubdirectory("gateway").FullName;
-            byte[] data = new byte[3000];
-            new Random(6).NextBytes(data);
-            File.WriteAllBytes(Path.Combine(local, "gw.bin"), data);
-
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_SendCommandToAMPlus(handle, 2, "PING"));
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_GetAnswer(handle, out string answer, 3000));
-            Assert.Equal("57|PING\n57|>\n", answer);
-
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_SendFileToAMPlus(handle, Path.Combine(local, "gw.bin"), "BIN", 1, null));
-            File.Delete(Path.Combine(local, "gw.bin"));
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_GetFileFromAMPlus(handle, "gw.bin", local, "BIN", 1, null));
-            Assert.Equal(data, File.ReadAllBytes(Path.Combine(local, "gw.bin")));
-            Assert.Equal(ALLAVIK_ERRORS.RET_ERR_GET_FILE, manager.FR_GetFileFromAMPlus(handle, "gw.bin", local, "BIN", 3, null));
-
-            Assert.Equal(ALLAVIK_ERRORS.RET_ERR_SEND_COMMAND, manager.FR_SendCommandToAMPlus(handle, 9, "PING"));
-            Assert.Equal("Invalid AMPlus port number. Must be between 1 and 8.", manager.FR_GetLastErrorMessage());
-            Assert.Equal(ALLAVIK_ERRORS.RET_ERR_SEND_FILE, manager.FR_SendFileToAMPlus(handle, Path.Combine(local, "gw.bin"), "BIN", 0, null));
-            Assert.Equal("Invalid AMPlus port number. Must be between 1 and 8.", manager.FR_GetLastErrorMessage());
             manager.FR_CloseCommunication(handle);
         }
     }
