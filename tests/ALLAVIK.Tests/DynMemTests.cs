@@ -37,7 +37,8 @@ namespace ALLAVIK.Tests
             Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_DynMemEncryptData(handle, chunk, out byte[] second));
             Assert.Equal(48, first.Length);
             Assert.Equal(48, second.Length);
-            Assert.NotEqual(first, second);
+            // Equal chunks under one key: only the chain makes even their first blocks differ.
+            Assert.NotEqual(first.Take(16), second.Take(16));
 
             Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_DynMemResetEncryption(handle));
             Assert.Equal(ALLAVIK_ERRORS.RET_ERR_DYNMEM_ENCRYPT_DATA, manager.FR_DynMemEncryptData(handle, chunk, out _));
