@@ -27,13 +27,15 @@ namespace ALLAVIK.Tests
         {
             Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_GetLogger(standIn.Address + ":1235", out FR_Logger logger));
             object handle = standIn.Open(manager);
+            // A blocking read that gets nothing fails after this, instead of waiting for ever.
+            logger.ReceiveTimeout = 5000;
 
             manager.FR_SendCommand(handle, "#3*HELLO");
             manager.FR_GetAnswer(handle, out _, 3000);
             Assert.Equal(ALLAVIK_ERRORS.RET_OK, logger.Read(out string text, out int count));
             while (!text.Contains("3|2|"))
             {
-                logger.Read(out string more, out count);
+                Assert.Equal(ALLAVIK_ERRORS.RET_OK, logger.Read(out string more, out count));
                 text += more;
             }
             Assert.Matches(@"3\|2\|\d{4}/\d\d/\d\d \d\d:\d\d:\d\d\.\d{3}\|HELLO\n", text);

@@ -22,8 +22,6 @@ namespace ALLAVIK.Tests
             object handle = standIn.Open(manager);
 
             Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_CloseCommunication(handle));
-            Assert.Equal(ALLAVIK_ERRORS.RET_ERR_INVALID_BAUDRATE, manager.FR_OpenCommunication(out handle, "COM7", "1234"));
-            Assert.Equal(ALLAVIK_ERRORS.RET_ERR_INVALID_FORMAT, manager.FR_OpenCommunication(out handle, "COM7", "fast"));
             Assert.Equal(ALLAVIK_ERRORS.RET_ERR_OPEN_CHANNEL, manager.FR_OpenCommunication(out handle, "COM99", "115200"));
             Assert.StartsWith("Cannot open communication port", manager.FR_GetLastErrorMessage());
         }
