@@ -204,9 +204,9 @@ namespace ALLAVIK
             else
             {
                 // sent to multiple channels
-                int mask = 0;
-                // For example, channels {1,3} give mask 1+4 = 5 and the prefix "#5|". A repeated
-                // channel adds its bit twice, which changes the mask.
+                uint mask = 0;
+                // For example, channels {1,3} give mask 1|4 = 5 and the prefix "#5|". A repeated
+                // channel sets its bit once.
                 foreach (int channel in channels)
                 {
                     // return error if list contains watchdog channel 
@@ -218,7 +218,7 @@ namespace ALLAVIK
 
                     // Channel 55 is used as the "#55*" address elsewhere in this class, so it is
                     // rejected inside a mask.
-                    mask += 1 << (channel - 1);
+                    mask |= (uint)1 << (channel - 1);
                 }
                 channelID = "#" + mask + "|";
             }
@@ -252,11 +252,11 @@ namespace ALLAVIK
                 return ALLAVIK_ERRORS.RET_ERR_SEND_COMMAND;
             }
 
-            // Here lastCmd is the whole command text, not just its first word as in SendCommand.
-            // The list checks below therefore match only when the command has no arguments.
-            this.lastCmd = command;
+            // As in SendCommand, only the first word names the command, and only the "#" prefix
+            // brings the extra answer.
+            this.lastCmd = command.Split(new char[] { ' ' })[0];
             
-            if (channels.Length == this.activeCh)
+            if (channelID.Equals("#"))
             {
                 // The extra answer counted for these commands comes from the OS, as in
                 // SendCommand.
@@ -339,7 +339,7 @@ namespace ALLAVIK
         {
             string filename = Path.GetFileName(src_filename);
             NetworkStream stream;
-            FileStream fs;
+            FileStream fs = null;
             FileInfo fileInfo;
 
             try
@@ -378,6 +378,7 @@ namespace ALLAVIK
             }
             catch (Exception e)
             {
+                fs?.Dispose();
                 this.Error = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_FILE_OPEN);
                 return ALLAVIK_ERRORS.RET_ERR_FILE_OPEN;
             }
@@ -388,7 +389,8 @@ namespace ALLAVIK
             // Send begin command
             if (this.SendCommand(sendData) != ALLAVIK_ERRORS.RET_OK)
             {
-                // On this path fs is left open, and Error keeps the value SendCommand set.
+                // Error keeps the value SendCommand set.
+                fs.Dispose();
                 return ALLAVIK_ERRORS.RET_ERR_SEND_COMMAND;
             }
 
@@ -430,7 +432,7 @@ namespace ALLAVIK
         /// </summary>
         public ALLAVIK_ERRORS GetFile(string src_filename, string dst_path, string file_type, TransferProgressHandler progress)
         {
-            FileStream fs;
+            FileStream fs = null;
             NetworkStream stream;
 
             try
@@ -446,6 +448,7 @@ namespace ALLAVIK
             }
             catch (Exception e)
             {
+                fs?.Dispose();
                 this.Error = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_FILE_OPEN);
                 return ALLAVIK_ERRORS.RET_ERR_FILE_OPEN;
             }
@@ -456,6 +459,7 @@ namespace ALLAVIK
             // Send begin command
             if (this.SendCommand(sendData) != ALLAVIK_ERRORS.RET_OK)
             {
+                fs.Dispose();
                 return ALLAVIK_ERRORS.RET_ERR_SEND_COMMAND;
             }
 
@@ -536,10 +540,10 @@ namespace ALLAVIK
                 // sent to multiple channels
                 uint mask = 0;
                 // This builds the same 1-based bitmask as SendCommandEx, but it does not reject
-                // channel 55.
+                // channel 55. A repeated channel sets its bit once.
                 for (int i = 0; i < channels.Length; i++)
                 {
-                    mask += (uint)(1 << (channels[i] - 1));
+                    mask |= (uint)1 << (channels[i] - 1);
                 }
                 sendData = "#" + mask + "|RUN " + project_name;
 
@@ -592,8 +596,7 @@ namespace ALLAVIK
 
         /// <summary>
         /// Asks channel 55 for the engineering status and counts the characters in the status field
-        /// that are not '-'. The result is added to activeCh, so calling this twice doubles the
-        /// count.
+        /// that are not '-'. The result replaces activeCh, so a second call counts afresh.
         /// </summary>
         public ALLAVIK_ERRORS GetActiveChannels()
         {
@@ -655,6 +658,7 @@ namespace ALLAVIK
                 // characters throws here, and that exception is not caught.
                 answer = answer.Substring(3, answer.Length - 9);
 
+                this.activeCh = 0;
                 for (int i = 0; i < answer.Length; i++)
                 {
                     if (answer[i] != '-') this.activeCh++;

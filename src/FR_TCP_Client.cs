@@ -201,10 +201,10 @@ namespace ALLAVIK
             }
 
             this.HandleDynMemStateFromCommand(full_command);
-            // Unlike SendCommand, lastCmd keeps the whole command text here, so the extra-answer
-            // names below match only when sent without arguments.
-            lastCmd = command;
-            if (channels.Length == activeCh)
+            // As in SendCommand, only the first word names the command, and only a broadcast
+            // header brings the extra answer.
+            lastCmd = command.Split(' ')[0];
+            if (header.Equals("#"))
                 lastCmdInvolvedCh = (lastCmd.Equals("SGETERR") || lastCmd.Equals("CLRERR") || lastCmd.Equals("SETLOGLEVEL") || lastCmd.Equals("GETLOGLEVEL")
                 || lastCmd.Equals("SHA256") || lastCmd.Equals("RSTENGSTATUS") || lastCmd.Equals("FRBREADCRC")) ? activeCh+1 : activeCh;
             else
@@ -268,7 +268,7 @@ namespace ALLAVIK
         public ALLAVIK_ERRORS SendFile(string src_filename, string file_type, TransferProgressHandler progress)
         {
             FileInfo info;
-            BinaryReader reader;
+            BinaryReader reader = null;
             NetworkStream ns;
             string filename = Path.GetFileName(src_filename);
 
@@ -305,6 +305,7 @@ namespace ALLAVIK
             }
             catch (Exception)
             {
+                reader?.Close();
                 Error = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_FILE_OPEN);
                 return ALLAVIK_ERRORS.RET_ERR_FILE_OPEN;
             }
@@ -340,7 +341,7 @@ namespace ALLAVIK
 
         public ALLAVIK_ERRORS GetFile(string src_filename, string dst_path, string file_type, TransferProgressHandler progress)
         {
-            BinaryWriter writer;
+            BinaryWriter writer = null;
             NetworkStream ns;
 
             try
@@ -357,6 +358,7 @@ namespace ALLAVIK
             }
             catch (Exception)
             {
+                writer?.Close();
                 Error = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_FILE_OPEN);
                 return ALLAVIK_ERRORS.RET_ERR_FILE_OPEN;
             }
@@ -411,7 +413,7 @@ namespace ALLAVIK
         public ALLAVIK_ERRORS SendFileToAMPlus(string src_filename, string file_type, int amplusPort, TransferProgressHandler progress)
         {
             FileInfo info;
-            BinaryReader reader;
+            BinaryReader reader = null;
             NetworkStream ns;
             string filename = Path.GetFileName(src_filename);
 
@@ -454,6 +456,7 @@ namespace ALLAVIK
             }
             catch (Exception)
             {
+                reader?.Close();
                 Error = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_FILE_OPEN);
                 return ALLAVIK_ERRORS.RET_ERR_FILE_OPEN;
             }
@@ -497,7 +500,7 @@ namespace ALLAVIK
                 return ALLAVIK_ERRORS.RET_ERR_INVALID_AMPLUS_PORT;
             }
 
-            BinaryWriter writer;
+            BinaryWriter writer = null;
             NetworkStream ns;
 
             try
@@ -512,6 +515,7 @@ namespace ALLAVIK
             }
             catch (Exception)
             {
+                writer?.Close();
                 Error = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_FILE_OPEN);
                 return ALLAVIK_ERRORS.RET_ERR_FILE_OPEN;
             }
@@ -568,11 +572,12 @@ namespace ALLAVIK
                 run_cmd = "#RUN " + project_name;
             else
             {
-                uint channelList = 0;
+                long channelList = 0;
                 for (int i = 0; i < channels.Length; i++)
                 {
-                    // Channel numbers above 32 do not fit this 32-bit mask.
-                    channelList += (uint)1 << (channels[i] - 1);
+                    // Channel n sets bit n - 1 of a 64-bit mask, as in SendCommandEx, so gateway
+                    // channels fit and a repeated channel sets its bit once.
+                    channelList |= (long)1 << (channels[i] - 1);
                 }
                 run_cmd = "#" + channelList + "|RUN " + project_name;
             }
@@ -685,6 +690,7 @@ namespace ALLAVIK
                     // characters makes Substring throw, and that is not caught here.
                     answer = answer.Substring(3, answer.Length - 3 - 6);
 
+                    activeCh = 0;
                     for (int i = 0; i < answer.Length; i++)
                     {
                         if (answer[i] != '-')

@@ -26,12 +26,12 @@ namespace ALLAVIK
     /// <returns>ALLAVIK_ERRORS.RET_OK if writing to the upper stream succeeds, else ALLAVIK_ERRORS.RET_ERR_SEND_BUFFER or ALLAVIK_ERRORS.RET_ERR_CHANNEL_CLOSED.</returns>
     public ALLAVIK_ERRORS SendCommand(string command)
     {
-      // [i]. Flushes out-of-scope data
-      Flush();
-
-      // [ii]. Write on the underlying serial port
       try
       {
+        // [i]. Flushes out-of-scope data
+        Flush();
+
+        // [ii]. Write on the underlying serial port
         Write(command + "\n");
       }
       catch (TimeoutException)
@@ -122,17 +122,18 @@ namespace ALLAVIK
       }
       else
       {
-        var channelMask = 0;
+        var channelMask = 0u;
         foreach (var ch in channels)
         {
-          // Channel 55 cannot be part of a mask, because 1 << 54 overflows an int.
+          // Channel 55 cannot be part of a mask, because the mask holds channels 1 to 32.
           if (ch == 55) // This is our fake channel number for all cases
           {
             Error = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_SEND_COMMAND);
             return ALLAVIK_ERRORS.RET_ERR_SEND_COMMAND;
           }
-          // Example: channels {1, 3} give 1 + 4 = 5, sent as "#5|".
-          channelMask += 1 << (ch - 1);
+          // Example: channels {1, 3} give 1 | 4 = 5, sent as "#5|". A repeated channel sets its
+          // bit once.
+          channelMask |= 1u << (ch - 1);
         }
 
         channelsToCall = "#" + channelMask + "|";
@@ -140,12 +141,12 @@ namespace ALLAVIK
 
       string newCommand = channelsToCall + command;
 
-      // [i]. Flushes out-of-scope data
-      Flush();
-
-      // [ii]. Write on the underlying serial port
       try
       {
+        // [i]. Flushes out-of-scope data
+        Flush();
+
+        // [ii]. Write on the underlying serial port
         Write(newCommand + "\n");
       }
       catch (TimeoutException)
@@ -159,10 +160,10 @@ namespace ALLAVIK
         return ALLAVIK_ERRORS.RET_ERR_CHANNEL_CLOSED;
       }
 
-      // Unlike SendCommand, this stores the whole command text. The channel-55 comparisons below
-      // therefore match only commands with no arguments.
-      lastCmd = command;
-      if (channels.Length == activeCh)
+      // As in SendCommand, only the first word names the command, and only the "#" broadcast
+      // form brings channel 55's answer.
+      lastCmd = command.Split(' ')[0];
+      if (channelsToCall.Equals("#"))
         lastCmdInvolvedCh = lastCmd.Equals("SGETERR") || lastCmd.Equals("CLRERR") || 
                             lastCmd.Equals("SETLOGLEVEL") || lastCmd.Equals("GETLOGLEVEL") || 
                             lastCmd.Equals("SHA256") || lastCmd.Equals("RSTENGSTATUS") || lastCmd.Equals("FRBREADCRC") ? activeCh + 1 : activeCh;
@@ -391,9 +392,10 @@ namespace ALLAVIK
 
       // Convert answer to proper channel state data
       full_answer = full_answer.Substring(3, full_answer.Length - 9);
+      // The count replaces the one of an earlier call.
+      activeCh = 0;
       for (var i = 0; i < full_answer.Length; i++)
       {
-        // activeCh is added to and never reset here, so a second call counts on top of the first.
         if (full_answer[i] != '-') activeCh++;
       }
 
@@ -418,7 +420,7 @@ namespace ALLAVIK
       {
         uint channelMask = 0;
         for(var i = 0; i < target_channels.Length; i++)
-          channelMask += (uint) 1 << (target_channels[i] - 1);
+          channelMask |= (uint) 1 << (target_channels[i] - 1);
 
         channelsToCall = "#" + channelMask + "|RUN " + project_name;
       }

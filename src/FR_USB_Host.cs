@@ -63,14 +63,13 @@ namespace ALLAVIK
         /// <returns>Enumerated ALLAVIK_ERRORS</returns>
         public ALLAVIK_ERRORS SendCommand(string command)
         {
-            // Stale bytes are discarded first, so the replies counted by GetAnswer belong to this
-            // command and not to an earlier one.
-            Flush();
-
             try
             {
+                // Stale bytes are discarded first, so the replies counted by GetAnswer belong to
+                // this command and not to an earlier one.
+                Flush();
                 // SerialPort.Write throws TimeoutException when WriteTimeout elapses and
-                // InvalidOperationException when the port is not open.
+                // InvalidOperationException when the port is not open, as Flush does then.
                 base.Write(command + "\n");
             }
             catch (System.TimeoutException)
@@ -193,10 +192,9 @@ namespace ALLAVIK
 
             string fullCommand = extendCommand + command;
 
-            Flush();
-
             try
             {
+                Flush();
                 base.Write(fullCommand + "\n");
             }
             catch (System.TimeoutException)
@@ -212,12 +210,11 @@ namespace ALLAVIK
 
             HandleDynMemStateFromCommand(fullCommand);
 
-            // lastCmd is the whole command text here, not its first word. The activeCh + 1 case
-            // below therefore applies only when command is exactly one of those names, with no
-            // arguments.
-            lastCmd = command;
+            // As in SendCommand, lastCmd is the command's first word, and the activeCh + 1 case
+            // applies only to the "#" broadcast header.
+            lastCmd = command.Split(' ')[0];
 
-            if (channels.Length == activeCh)
+            if (extendCommand.Equals("#"))
                 lastCmdInvolvedCh = lastCmd.Equals("SGETERR") || lastCmd.Equals("CLRERR") || lastCmd.Equals("SETLOGLEVEL") || lastCmd.Equals("GETLOGLEVEL") || lastCmd.Equals("SHA256") || lastCmd.Equals("RSTENGSTATUS") || lastCmd.Equals("FRBREADCRC") ? activeCh + 1 : activeCh;
             else
                 lastCmdInvolvedCh = channels.Length;
@@ -660,9 +657,10 @@ namespace ALLAVIK
                 return ALLAVIK_ERRORS.RET_ERR_GET_ANSWER;
             }
 
+            // The count replaces the one of an earlier call.
+            activeCh = 0;
             for (int i = 0; i < answer.Length; i++)
             {
-                // The count is added to the current activeCh; it is not reset first.
                 if (answer[i] != '-')
                     activeCh++;
             }
@@ -691,13 +689,12 @@ namespace ALLAVIK
                 cmd = "#RUN " + project_name;
             else
             {
-                // Same layout as SendCommandEx, channel n at bit n-1, but in a uint: a shift uses
-                // only the low five bits of its count, so only channels 1 to 32 are distinct.
-                // Example: {2, 3} gives 2 + 4 = 6, sent as "#6|RUN name". Bits are added rather
-                // than OR-ed, so each channel must appear once.
-                uint cmdBitMask = 0;
+                // Same layout as SendCommandEx, channel n at bit n-1 of a long, so channels 1 to 64
+                // are distinct. Example: {2, 3} gives 2 | 4 = 6, sent as "#6|RUN name". A repeated
+                // channel sets its bit once.
+                long cmdBitMask = 0;
                 for (int i = 0; i < target_channels.Length; i++)
-                    cmdBitMask += (uint)(1u << (target_channels[i]- 1));
+                    cmdBitMask |= 1L << (target_channels[i] - 1);
 
                 cmd = "#" + cmdBitMask.ToString() + "|RUN " + project_name;
             }

@@ -1,4 +1,5 @@
 using ALLAVIK;
+using ProgrammerStandIn;
 using Xunit;
 
 namespace ALLAVIK.Tests
@@ -38,6 +39,21 @@ namespace ALLAVIK.Tests
             Assert.Equal(ALLAVIK_ERRORS.RET_ERR_INVALID_COMMAND, manager.FR_SendCommand(handle, ""));
             Assert.Equal("Command is null or empty string.", manager.FR_GetLastErrorMessage());
             manager.FR_CloseCommunication(handle);
+        }
+
+        [Fact]
+        public void SendCommandEx_ToTheOnlyActiveChannel_WaitsForThatChannelAlone()
+        {
+            string folder = Directory.CreateTempSubdirectory("standin").FullName;
+            using (Programmer.Start(new StandInOptions { Address = "127.0.0.6", Folder = folder, Workers = 1 }))
+            {
+                Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_OpenCommunication(out object handle, "LAN", "127.0.0.6:1234"));
+                Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_SendCommand_Ex(handle, new[] { 1 }, "CLRERR"));
+                Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_GetAnswer(handle, out string answer, 3000));
+                Assert.Equal("01|CLRERR\n01|>\n", answer);
+                manager.FR_CloseCommunication(handle);
+            }
+            Directory.Delete(folder, true);
         }
     }
 }

@@ -62,6 +62,11 @@ namespace ALLAVIK.Tests
             Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_GetAnswer(handle, out answer, 3000));
             Assert.Equal("01|PING\n01|>\n03|PING\n03|>\n", answer);
 
+            // A listed command with an argument, to every channel, is answered by 55 too.
+            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_SendCommand_Ex(handle, new[] { 1, 2, 3, 4 }, "SETLOGLEVEL 3"));
+            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_GetAnswer(handle, out answer, 3000));
+            Assert.EndsWith("55|SETLOGLEVEL 3\n55|>\n", answer);
+
             Assert.Equal(ALLAVIK_ERRORS.RET_ERR_INVALID_COMMAND, manager.FR_SendCommand_Ex(handle, new int[0], "PING"));
             manager.FR_CloseCommunication(handle);
         }
@@ -115,6 +120,22 @@ namespace ALLAVIK.Tests
             calls.Clear();
             Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_RunProject(handle, "missing", new[] { 2, 4 }, 5000, (ch, ok) => calls.Add(ch + ":" + ok)));
             Assert.Equal(new[] { "2:False", "4:False" }, calls);
+
+            calls.Clear();
+            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_RunProject(handle, "demo", new[] { 2, 57, 2 }, 5000, (ch, ok) => calls.Add(ch + ":" + ok)));
+            Assert.Equal(new[] { "2:True", "57:True" }, calls);
+            manager.FR_CloseCommunication(handle);
+        }
+
+        [Fact]
+        public void GetActiveChannels_CountsAfreshOnASecondCall()
+        {
+            object handle = standIn.Open(manager);
+
+            Assert.Equal(ALLAVIK_ERRORS.RET_OK, handle is FR_TCP_Client tcp ? tcp.GetActiveChannels() : ((FR_USB_Host)handle).GetActiveChannels());
+            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_SendCommand(handle, "#HELLO"));
+            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_GetAnswer(handle, out string answer, 3000));
+            Assert.Equal(StandIn.Workers, StandIn.Answers(answer));
             manager.FR_CloseCommunication(handle);
         }
 
