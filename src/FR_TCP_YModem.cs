@@ -229,7 +229,8 @@ namespace ALLAVIK
             }
 
             streamLength = ret;
-            xModemState = FR_TCP_YM_GET_FSM.GET_PACKET;
+            // An empty file has no data packets: the trailer follows the header.
+            xModemState = streamLength == 0 ? FR_TCP_YM_GET_FSM.GET_LAST_PACKET : FR_TCP_YM_GET_FSM.GET_PACKET;
             break;
 
           case FR_TCP_YM_GET_FSM.GET_PACKET:

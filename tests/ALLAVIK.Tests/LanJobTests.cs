@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using ALLAVIK;
 using ProgrammerStandIn;
 using Xunit;
@@ -54,6 +57,46 @@ namespace ALLAVIK.Tests
                 manager.FR_CloseCommunication(handle);
             }
             Directory.Delete(folder, true);
+        }
+    }
+
+    /// <summary>
+    /// FR_TCP_YModem.FastGet against a sender that this test plays itself.
+    /// </summary>
+    public class FastTransferRuleTests
+    {
+        [Fact]
+        public void FastGet_OfAnEmptyFile_TakesTheTrailerRightAfterTheHeader()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            using TcpClient client = new TcpClient();
+            client.Connect(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+            using TcpClient peer = listener.AcceptTcpClient();
+            listener.Stop();
+            NetworkStream sender = peer.GetStream();
+            sender.ReadTimeout = 5000;
+            MemoryStream received = new MemoryStream();
+            Task<ALLAVIK_ERRORS> get = Task.Run(() => FR_TCP_YModem.FastGet(client.GetStream(), new BinaryWriter(received), null));
+
+            Assert.Equal('S', sender.ReadByte());
+            byte[] header = new byte[1028];
+            Encoding.UTF8.GetBytes("empty.bin\n0").CopyTo(header, 3);
+            WritePacket(sender, 0, header);
+            WritePacket(sender, 1, new byte[1028]);
+            Assert.Equal('C', sender.ReadByte());
+
+            Assert.Equal(ALLAVIK_ERRORS.RET_OK, get.Result);
+            Assert.Equal(0, received.Length);
+        }
+
+        private static void WritePacket(NetworkStream sender, byte number, byte[] packet)
+        {
+            packet[0] = (byte)'H';
+            packet[1] = number;
+            packet[2] = (byte)~number;
+            packet[1027] = FR_CKS_Calc.FastSendCalcCheckSum(packet);
+            sender.Write(packet, 0, packet.Length);
         }
     }
 }
