@@ -82,9 +82,9 @@ namespace ALLAVIK
                 }
 
                 // try to open connection
+                FR_TCP_Client commUnit = new FR_TCP_Client();
                 try
                 {
-                    FR_TCP_Client commUnit = new FR_TCP_Client();
                     // A port number outside 0 to 65535 passes TryParse but makes BeginConnect
                     // throw ArgumentOutOfRangeException, which is reported as
                     // RET_ERR_INVALID_PORT.
@@ -97,6 +97,7 @@ namespace ALLAVIK
                     }
                     else
                     {
+                        commUnit.CloseCommunication();
                         last_error_message = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_OPEN_CHANNEL);
                         return ALLAVIK_ERRORS.RET_ERR_OPEN_CHANNEL;
                     }
@@ -112,11 +113,13 @@ namespace ALLAVIK
                 }
                 catch(ArgumentOutOfRangeException)
                 {
+                    commUnit.CloseCommunication();
                     last_error_message = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_INVALID_PORT);
                     return ALLAVIK_ERRORS.RET_ERR_INVALID_PORT;
                 }
                 catch(System.Net.Sockets.SocketException)
                 {
+                    commUnit.CloseCommunication();
                     last_error_message = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_OPEN_CHANNEL);
                     return ALLAVIK_ERRORS.RET_ERR_OPEN_CHANNEL;
                 }
@@ -471,6 +474,8 @@ namespace ALLAVIK
             {
             }
 
+            // The connection that failed is closed, so its socket is not left held.
+            logger.Close();
             logger = null;
             last_error_message = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_OPEN_CHANNEL);
             return ALLAVIK_ERRORS.RET_ERR_OPEN_CHANNEL;

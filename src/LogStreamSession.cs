@@ -236,11 +236,15 @@ namespace ALLAVIK
                             AcceptLine(line);
                         }
 
-                        // A line that outgrows the buffer capacity is emitted in pieces.
+                        // A line that outgrows the buffer capacity is emitted in pieces. A UTF-8
+                        // character cut at the end stays in carry and starts the next piece.
                         if (carry.Count >= options.MaxBufferBytes)
                         {
-                            string partial = Encoding.UTF8.GetString(carry.ToArray());
-                            carry.Clear();
+                            int cut = carry.Count, lead = cut - 1;
+                            while (lead > 0 && cut - lead < 4 && (carry[lead] & 0xC0) == 0x80) lead--;
+                            if (carry[lead] >= 0xC0 && cut - lead < (carry[lead] >= 0xF0 ? 4 : carry[lead] >= 0xE0 ? 3 : 2)) cut = lead;
+                            string partial = Encoding.UTF8.GetString(carry.GetRange(0, cut).ToArray());
+                            carry.RemoveRange(0, cut);
                             AcceptLine(partial);
                         }
 
