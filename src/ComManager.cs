@@ -389,9 +389,9 @@ namespace ALLAVIK
         public string FR_GetLastErrorMessage()
         {
             // Read-and-clear: a second call without a new failure returns an empty string.
-            string tmp = string.Copy(last_error_message);
+            string message = last_error_message;
             last_error_message = string.Empty;
-            return tmp;
+            return message;
         }
 
         /// <summary>

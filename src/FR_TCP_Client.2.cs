@@ -283,7 +283,7 @@ namespace ALLAVIK
             NetworkStream stream;
 
             int eopCount = 0;
-            int ch_to_answer = Convert.ToInt32(this.lastCmdInvolvedCh);
+            int ch_to_answer = this.lastCmdInvolvedCh;
 
             int elapsed = 0, total_elapsed = 0;
             int timeout = timeout_ms;

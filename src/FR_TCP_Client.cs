@@ -112,8 +112,7 @@ namespace ALLAVIK
                                 {
                                     if ((chList & 0x01) == 0x01)
                                         lastCmdInvolvedCh++;
-                                    ulong tmp = (chList >> 1);
-                                    chList = tmp;
+                                    chList >>= 1;
                                 }
                                 while (chList != 0);
                             }
@@ -254,7 +253,7 @@ namespace ALLAVIK
                     answersReceived++;
 
                     elapsed_time_tot += elapsed_time;
-                    residual_time = (int)timeout_ms - elapsed_time_tot;
+                    residual_time = timeout_ms - elapsed_time_tot;
                 }
             }
             else
@@ -624,7 +623,7 @@ namespace ALLAVIK
                 }
 
                 elapsed_time_tot += elapsed_time;
-                residual_time = (int)timeout_ms - elapsed_time_tot;
+                residual_time = timeout_ms - elapsed_time_tot;
             }
             return ALLAVIK_ERRORS.RET_OK;
         }

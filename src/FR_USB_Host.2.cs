@@ -596,7 +596,6 @@ namespace ALLAVIK
     /// </summary>
     private void Flush()
     {
-      var strayDataCount = 0;
       // This short timeout stays in effect after Flush returns. Callers that read afterwards set
       // their own ReadTimeout first.
       ReadTimeout = 10;
@@ -605,7 +604,6 @@ namespace ALLAVIK
       while (BytesToRead > 0)
       {
         ReadChar();
-        strayDataCount++;
       }
     }
     #endregion

@@ -919,7 +919,6 @@ namespace ALLAVIK
         /// </summary>
         private void Flush()
         {
-            int discardBytes = 0;
             // ReadTimeout is left at 10 ms afterwards; every reader in this class sets its own
             // timeout before reading.
             base.ReadTimeout = 10;
@@ -929,7 +928,6 @@ namespace ALLAVIK
                 // ReadChar consumes a whole character, which may be more than one byte, so the
                 // loop runs until BytesToRead reports nothing left.
                 base.ReadChar();
-                discardBytes++;
             }
         }
 
