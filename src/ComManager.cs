@@ -60,22 +60,22 @@ namespace ALLAVIK
             {
                 // The setting must split into exactly two parts, so an address containing ':'
                 // (IPv6) is rejected as a format error.
-                string[] tmp = settings.Split(':');
+                string[] parts = settings.Split(':');
 
                 // Check if current settings are valid
-                if(tmp.Length != 2)
+                if(parts.Length != 2)
                 {
                     last_error_message = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_INVALID_FORMAT);
                     return ALLAVIK_ERRORS.RET_ERR_INVALID_FORMAT;
                 }
 
-                if (!IPAddress.TryParse(tmp[0], out IPAddress address))
+                if (!IPAddress.TryParse(parts[0], out IPAddress address))
                 {
                     last_error_message = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_INVALID_IP);
                     return ALLAVIK_ERRORS.RET_ERR_INVALID_IP;
                 }
 
-                if (!int.TryParse(tmp[1], out int port_number))
+                if (!int.TryParse(parts[1], out int port_number))
                 {
                     last_error_message = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_INVALID_PORT);
                     return ALLAVIK_ERRORS.RET_ERR_INVALID_PORT;
@@ -430,24 +430,24 @@ namespace ALLAVIK
         {
             // Same address:port rule as LAN opening. A null ip_address throws instead of returning
             // an error code.
-            string[] tmp = ip_address.Split(':');
+            string[] parts = ip_address.Split(':');
 
             logger = null;
 
             // Check if current settings are valid
-            if (tmp.Length != 2)
+            if (parts.Length != 2)
             {
                 last_error_message = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_LOGGER_INVALID_FORMAT);
                 return ALLAVIK_ERRORS.RET_ERR_LOGGER_INVALID_FORMAT;
             }
 
-            if (!IPAddress.TryParse(tmp[0], out IPAddress address))
+            if (!IPAddress.TryParse(parts[0], out IPAddress address))
             {
                 last_error_message = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_INVALID_IP);
                 return ALLAVIK_ERRORS.RET_ERR_INVALID_IP;
             }
 
-            if (!int.TryParse(tmp[1], out int port_number))
+            if (!int.TryParse(parts[1], out int port_number))
             {
                 last_error_message = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_INVALID_PORT);
                 return ALLAVIK_ERRORS.RET_ERR_INVALID_PORT;

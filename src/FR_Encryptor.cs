@@ -88,10 +88,10 @@ namespace ALLAVIK
             // The header plaintext is key followed by IV. With the default 256-bit key that is 32
             // + 16 = 48 bytes. The RSA output is as long as the modulus, e.g. 256 bytes for a
             // 2048-bit key.
-            byte[] antiReplayData = new byte[myAesObj.Key.Length + myAesObj.IV.Length];
-            Buffer.BlockCopy(myAesObj.Key, 0, antiReplayData, 0, myAesObj.Key.Length);
-            Buffer.BlockCopy(myAesObj.IV, 0, antiReplayData, myAesObj.Key.Length, myAesObj.IV.Length);
-            header = myRsaObj.Encrypt(antiReplayData, RSAEncryptionPadding.Pkcs1);
+            byte[] headerData = new byte[myAesObj.Key.Length + myAesObj.IV.Length];
+            Buffer.BlockCopy(myAesObj.Key, 0, headerData, 0, myAesObj.Key.Length);
+            Buffer.BlockCopy(myAesObj.IV, 0, headerData, myAesObj.Key.Length, myAesObj.IV.Length);
+            header = myRsaObj.Encrypt(headerData, RSAEncryptionPadding.Pkcs1);
 
             return ALLAVIK_ERRORS.RET_OK;
         }
@@ -138,10 +138,10 @@ namespace ALLAVIK
                 output = memStream.ToArray();
             }
 
-            byte[] antiReplayData = new byte[myAesObj.Key.Length + myAesObj.IV.Length];
-            Buffer.BlockCopy(myAesObj.Key, 0, antiReplayData, 0, myAesObj.Key.Length);
-            Buffer.BlockCopy(myAesObj.IV, 0, antiReplayData, myAesObj.Key.Length, myAesObj.IV.Length);
-            header = myRsaObj.Encrypt(antiReplayData, RSAEncryptionPadding.Pkcs1);
+            byte[] headerData = new byte[myAesObj.Key.Length + myAesObj.IV.Length];
+            Buffer.BlockCopy(myAesObj.Key, 0, headerData, 0, myAesObj.Key.Length);
+            Buffer.BlockCopy(myAesObj.IV, 0, headerData, myAesObj.Key.Length, myAesObj.IV.Length);
+            header = myRsaObj.Encrypt(headerData, RSAEncryptionPadding.Pkcs1);
 
             return ALLAVIK_ERRORS.RET_OK;
         }
@@ -168,13 +168,13 @@ namespace ALLAVIK
             myAesObj.GenerateKey();
             myAesObj.GenerateIV();
 
-            byte[] antiReplayData = new byte[myAesObj.Key.Length + myAesObj.IV.Length];
-            Buffer.BlockCopy(myAesObj.Key, 0, antiReplayData, 0, myAesObj.Key.Length);
-            Buffer.BlockCopy(myAesObj.IV, 0, antiReplayData, myAesObj.Key.Length, myAesObj.IV.Length);
+            byte[] headerData = new byte[myAesObj.Key.Length + myAesObj.IV.Length];
+            Buffer.BlockCopy(myAesObj.Key, 0, headerData, 0, myAesObj.Key.Length);
+            Buffer.BlockCopy(myAesObj.IV, 0, headerData, myAesObj.Key.Length, myAesObj.IV.Length);
 
             try
             {
-                sessionHeader = myRsaObj.Encrypt(antiReplayData, RSAEncryptionPadding.Pkcs1);
+                sessionHeader = myRsaObj.Encrypt(headerData, RSAEncryptionPadding.Pkcs1);
                 // The session keeps its own copies, and the caller gets a copy of the header. A
                 // later reset zeroes the stored arrays without touching what the caller holds, and
                 // key generation on myAesObj does not change the session key.
@@ -318,7 +318,7 @@ namespace ALLAVIK
 
         #endregion
 
-        #region private data
+        #region private methods
 
         /// <summary>
         /// @brief add a random padding to a byte array.

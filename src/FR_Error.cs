@@ -1,7 +1,7 @@
 namespace ALLAVIK
 {
     /// <summary>
-    /// Descriptive details about a COM_ERROR
+    /// Descriptive details about an ALLAVIK_ERRORS code
     /// </summary>
     internal struct ExtendedError
     {
@@ -30,7 +30,7 @@ namespace ALLAVIK
     }
 
     /// <summary>
-    /// Error table, contains more descriptive info about ALLAVIK_ERR return codes
+    /// Error table, contains more descriptive info about ALLAVIK_ERRORS return codes
     /// </summary>
     internal class FR_ErrorTable
     {

@@ -20,7 +20,7 @@ namespace ALLAVIK
         /// <param name="buffer">read data buffer</param>
         /// <param name="size">read data size</param>
         /// <param name="readBytes">number of received bytes</param>
-        /// <returns>COM_ERROR</returns>
+        /// <returns>ALLAVIK_ERRORS</returns>
         public ALLAVIK_ERRORS Read(byte[] buffer, int size, out int readBytes)
         {
             readBytes = 0;
@@ -61,7 +61,7 @@ namespace ALLAVIK
         /// </summary>
         /// <param name="buff">char buffer</param>
         /// <param name="readBytes">number of received bytes</param>
-        /// <returns>COM_ERROR</returns>
+        /// <returns>ALLAVIK_ERRORS</returns>
         public ALLAVIK_ERRORS Read(out string buff, out int readBytes)
         {
             readBytes = 0;

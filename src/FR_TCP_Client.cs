@@ -934,17 +934,17 @@ namespace ALLAVIK
                 normalizedCommand = normalizedCommand.Substring(1);
             }
 
-            int radixIndex = normalizedCommand.IndexOf('*');
+            int singleIndex = normalizedCommand.IndexOf('*');
             int multipleIndex = normalizedCommand.IndexOf('|');
             int commandStart = -1;
 
-            if (radixIndex >= 0 && multipleIndex >= 0)
+            if (singleIndex >= 0 && multipleIndex >= 0)
             {
-                commandStart = Math.Min(radixIndex, multipleIndex);
+                commandStart = Math.Min(singleIndex, multipleIndex);
             }
-            else if (radixIndex >= 0)
+            else if (singleIndex >= 0)
             {
-                commandStart = radixIndex;
+                commandStart = singleIndex;
             }
             else if (multipleIndex >= 0)
             {

@@ -47,7 +47,7 @@ namespace ALLAVIK
           case FR_TCP_YM_SEND_FSM.GET_SOT:
             // Each attempt waits 100 ms. Five failed reads, about half a second of silence, end
             // the handshake.
-            if (GetByte(stream, out var tempByte, 100) != ALLAVIK_ERRORS.RET_OK)
+            if (GetByte(stream, out ch, 100) != ALLAVIK_ERRORS.RET_OK)
             {
               aborts++;
               if (aborts < 5) continue;
@@ -56,9 +56,9 @@ namespace ALLAVIK
 
             // 'S' starts the transfer. 'N' counts as an abort and the wait continues. Any other
             // byte ends the transfer at once.
-            if (tempByte == 'S')
+            if (ch == 'S')
               xmodemState = FR_TCP_YM_SEND_FSM.SEND_FIRST_PACKET;
-            else if (tempByte == 'N')
+            else if (ch == 'N')
               aborts++;
             else
               return ALLAVIK_ERRORS.RET_ERR_GET_CHAR;
@@ -221,14 +221,13 @@ namespace ALLAVIK
             // The size text runs from after the newline up to, but not including, the checksum
             // byte at index 1027.
             if (!long.TryParse(System.Text.Encoding.UTF8.GetString(packet, offset, packet.Length - offset - 1),
-                  out var ret))
+                  out streamLength))
             {
               SendByte(stream, (byte) 'N');
               xModemState = FR_TCP_YM_GET_FSM.ABORT_RECEIVE;
               break;
             }
 
-            streamLength = ret;
             // An empty file has no data packets: the trailer follows the header.
             xModemState = streamLength == 0 ? FR_TCP_YM_GET_FSM.GET_LAST_PACKET : FR_TCP_YM_GET_FSM.GET_PACKET;
             break;

@@ -454,11 +454,11 @@ namespace ALLAVIK
         if (callback == null || callback.GetInvocationList().Length <= 0) continue;
 
         // The flag is true when the answer ended with the '>' prompt, not with '!'.
-        var isIncomplete = partial_answer.Contains(">");
+        var success = partial_answer.Contains(">");
         // The first two characters of an answer carry the channel number. A channel number that
         // does not parse means the callback is skipped.
         if (int.TryParse(partial_answer.Substring(0, 2), out var chn))
-          callback.Invoke(chn, isIncomplete);
+          callback.Invoke(chn, success);
       }
 
       sw.Stop();

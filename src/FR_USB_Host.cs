@@ -120,7 +120,7 @@ namespace ALLAVIK
                     {
                         // ulong because the gateway transfers build masks up to bit 62, for
                         // channel 63.
-                        ulong tmp = ulong.Parse(commandData[0]);
+                        ulong mask = ulong.Parse(commandData[0]);
                         lastCmd = commandData[1].Split(' ')[0];
                         // A file transfer answers once, even when the mask names several channels,
                         // as in the two-bit gateway masks.
@@ -135,10 +135,10 @@ namespace ALLAVIK
                             lastCmdInvolvedCh = 0;
                             do
                             {
-                                if ((tmp & 1) == 1)
+                                if ((mask & 1) == 1)
                                     lastCmdInvolvedCh += 1;
-                                tmp >>= 1;
-                            } while (tmp > 0);
+                                mask >>= 1;
+                            } while (mask > 0);
                         }
                     }
                     break;
@@ -170,7 +170,7 @@ namespace ALLAVIK
                 extendCommand = "#";
             else
             {
-                long cmd = 0;
+                long channelMask = 0;
                 foreach (int ch in channels)
                 {
                     // Channel 55 is refused only inside a mask; a single-entry list holding 55
@@ -184,10 +184,10 @@ namespace ALLAVIK
                     // "#5|command". Duplicate entries set the same bit once. A shift on a long
                     // uses only the low six bits of its count, so channels 1 to 64 map to distinct
                     // bits.
-                    cmd |= (1L << (ch - 1));
+                    channelMask |= (1L << (ch - 1));
                 }
 
-                extendCommand = "#" + cmd.ToString() + "|";
+                extendCommand = "#" + channelMask.ToString() + "|";
             }
 
             string fullCommand = extendCommand + command;
@@ -308,12 +308,12 @@ namespace ALLAVIK
                 return ALLAVIK_ERRORS.RET_ERR_INVALID_SOURCE_PATH;
             }
 
-            FileStream binReader;
+            FileStream sourceFileStream;
             try
             {
                 // FileShare.None keeps other processes from opening the file while it is being
                 // sent.
-                binReader = File.Open(src_filename, FileMode.Open, FileAccess.Read, FileShare.None);
+                sourceFileStream = File.Open(src_filename, FileMode.Open, FileAccess.Read, FileShare.None);
             }
             catch (System.Exception)
             {
@@ -327,23 +327,23 @@ namespace ALLAVIK
 
             if (SendCommand(cmd) != ALLAVIK_ERRORS.RET_OK)
             {
-                binReader.Dispose();
+                sourceFileStream.Dispose();
                 return ALLAVIK_ERRORS.RET_ERR_SEND_COMMAND; //error msg already set
             }
 
-            // Disposing the BinaryReader also closes binReader; the later Dispose calls on the
-            // closed FileStream do nothing.
-            using (BinaryReader br = new BinaryReader(binReader))
+            // Disposing the BinaryReader also closes sourceFileStream; the later Dispose calls on
+            // the closed FileStream do nothing.
+            using (BinaryReader br = new BinaryReader(sourceFileStream))
             {
                 if (FR_USB_YModem.Send(this, br, Path.GetFileName(src_filename), progress) != ALLAVIK_ERRORS.RET_OK)
                 {
-                    binReader.Dispose();
+                    sourceFileStream.Dispose();
                     Error = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_SEND_FILE);
                     return ALLAVIK_ERRORS.RET_ERR_SEND_FILE;
                 }
             }
 
-            binReader.Dispose();
+            sourceFileStream.Dispose();
 
             //after the "actual" file transfer has finished, another two bytes will be sent. These are 0x0D, 0x0A, i.e. they will
             //help the target device to sync/parse the answer.
@@ -368,12 +368,12 @@ namespace ALLAVIK
         /// <returns>Enumerated ALLAVIK_ERRORS</returns>
         public ALLAVIK_ERRORS GetFile(string src_filename, string dst_path, string file_type, TransferProgressHandler progress)
         {
-            FileStream binWriter;
+            FileStream fileStream;
             try
             {
                 // FileMode.Create truncates an existing file of that name before anything is
                 // received. After a failed transfer, the file keeps whatever had been written.
-                binWriter = File.Open(Path.Combine(dst_path, src_filename), FileMode.Create, FileAccess.Write, FileShare.None);
+                fileStream = File.Open(Path.Combine(dst_path, src_filename), FileMode.Create, FileAccess.Write, FileShare.None);
             }
             catch (System.IO.DirectoryNotFoundException)
             {
@@ -390,21 +390,21 @@ namespace ALLAVIK
 
             if (SendCommand(cmd) != ALLAVIK_ERRORS.RET_OK)
             {
-                binWriter.Dispose();
+                fileStream.Dispose();
                 return ALLAVIK_ERRORS.RET_ERR_SEND_COMMAND; //error msg already set
             }
 
-            using (BinaryWriter bw = new BinaryWriter(binWriter))
+            using (BinaryWriter bw = new BinaryWriter(fileStream))
             {
                 if (FR_USB_YModem.Get(this, bw, progress) != ALLAVIK_ERRORS.RET_OK)
                 {
-                    binWriter.Dispose();
+                    fileStream.Dispose();
                     Error = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_GET_FILE);
                     return ALLAVIK_ERRORS.RET_ERR_GET_FILE;
                 }
             }
 
-            binWriter.Dispose();
+            fileStream.Dispose();
 
             string answer;
             if (GetAnswer(out answer, 500) != ALLAVIK_ERRORS.RET_OK)
@@ -482,10 +482,10 @@ namespace ALLAVIK
                 return ALLAVIK_ERRORS.RET_ERR_INVALID_SOURCE_PATH;
             }
 
-            FileStream binReader;
+            FileStream sourceFileStream;
             try
             {
-                binReader = File.Open(src_filename, FileMode.Open, FileAccess.Read, FileShare.None);
+                sourceFileStream = File.Open(src_filename, FileMode.Open, FileAccess.Read, FileShare.None);
             }
             catch (System.Exception)
             {
@@ -504,21 +504,21 @@ namespace ALLAVIK
             // final GetAnswer relies on that count.
             if (SendCommand(cmd) != ALLAVIK_ERRORS.RET_OK)
             {
-                binReader.Dispose();
+                sourceFileStream.Dispose();
                 return ALLAVIK_ERRORS.RET_ERR_SEND_COMMAND; //error msg already set
             }
 
-            using (BinaryReader br = new BinaryReader(binReader))
+            using (BinaryReader br = new BinaryReader(sourceFileStream))
             {
                 if (FR_USB_YModem.Send(this, br, Path.GetFileName(src_filename), progress) != ALLAVIK_ERRORS.RET_OK)
                 {
-                    binReader.Dispose();
+                    sourceFileStream.Dispose();
                     Error = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_SEND_FILE);
                     return ALLAVIK_ERRORS.RET_ERR_SEND_FILE;
                 }
             }
 
-            binReader.Dispose();
+            sourceFileStream.Dispose();
 
             //after the "actual" file transfer has finished, another two bytes will be sent. These are 0x0D, 0x0A, i.e. they will
             //help the target device to sync/parse the answer.
@@ -551,10 +551,10 @@ namespace ALLAVIK
                 return ALLAVIK_ERRORS.RET_ERR_INVALID_AMPLUS_PORT;
             }
 
-            FileStream binWriter;
+            FileStream fileStream;
             try
             {
-                binWriter = File.Open(Path.Combine(dst_path, src_filename), FileMode.Create, FileAccess.Write, FileShare.None);
+                fileStream = File.Open(Path.Combine(dst_path, src_filename), FileMode.Create, FileAccess.Write, FileShare.None);
             }
             catch (System.IO.DirectoryNotFoundException)
             {
@@ -574,21 +574,21 @@ namespace ALLAVIK
 
             if (SendCommand(cmd) != ALLAVIK_ERRORS.RET_OK)
             {
-                binWriter.Dispose();
+                fileStream.Dispose();
                 return ALLAVIK_ERRORS.RET_ERR_SEND_COMMAND; //error msg already set
             }
 
-            using (BinaryWriter bw = new BinaryWriter(binWriter))
+            using (BinaryWriter bw = new BinaryWriter(fileStream))
             {
                 if (FR_USB_YModem.Get(this, bw, progress) != ALLAVIK_ERRORS.RET_OK)
                 {
-                    binWriter.Dispose();
+                    fileStream.Dispose();
                     Error = FR_ErrorTable.SetError(ALLAVIK_ERRORS.RET_ERR_GET_FILE);
                     return ALLAVIK_ERRORS.RET_ERR_GET_FILE;
                 }
             }
 
-            binWriter.Dispose();
+            fileStream.Dispose();
 
             string answer;
             if (GetAnswer(out answer, 500) != ALLAVIK_ERRORS.RET_OK)
@@ -752,7 +752,7 @@ namespace ALLAVIK
         private ALLAVIK_ERRORS Receive(out string answer)
         {
             answer = string.Empty;
-            string tmpAnswer; //mulitlines are signalled by a ">", which are part of the answer, hence a;
+            string tmpAnswer;
             // Reads whole lines until one ends with ">" or "!", the two markers that close a
             // reply; earlier lines belong to the same reply. ReadLine strips SerialPort.NewLine,
             // "\n" by default, and "\n" is put back, so the answer always ends with it.
