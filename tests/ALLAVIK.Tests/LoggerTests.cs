@@ -25,7 +25,7 @@ namespace ALLAVIK.Tests
         [Fact]
         public void Logger_ReadsTheLinesThatCommandsCause()
         {
-            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_GetLogger(standIn.Address + ":1235", out FR_Logger logger));
+            Assert.Equal(ALLAVIK_ERRORS.RET_OK, manager.FR_GetLogger(standIn.Address + ":" + LogStreamSession.LOGGER_PORT, out FR_Logger logger));
             object handle = standIn.Open(manager);
             // A blocking read that gets nothing fails after this, instead of waiting for ever.
             logger.ReceiveTimeout = 5000;
